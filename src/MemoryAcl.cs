@@ -34,7 +34,7 @@ internal class MemoryAcl
             // link instead of the folder itself.
             if (!path.Exists || (path.Attributes & FileAttributes.ReparsePoint) != 0)
                 throw new InvalidOperationException();
-            var user = System.Security.Principal.WindowsIdentity.GetCurrent().User;
+            var user = WindowsIdentity.GetCurrent().User;
             var allowed = new[] { user.Value, "S-1-5-18", "S-1-5-32-544" };
             var actual = Directory.GetAccessControl(root);
             // An owner outside the allowed accounts could change the permissions again later, so
