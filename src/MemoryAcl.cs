@@ -29,10 +29,10 @@ internal class MemoryAcl
         try
         {
             var root = Environment.GetEnvironmentVariable("SELVENOR_MEMORY_ACL_ROOT");
-            var path = new DirectoryInfo(root);
+            var folder = new DirectoryInfo(root);
             // A reparse point is refused, so the permission change cannot land on the target of a
             // link instead of the folder itself.
-            if (!path.Exists || (path.Attributes & FileAttributes.ReparsePoint) != 0)
+            if (!folder.Exists || (folder.Attributes & FileAttributes.ReparsePoint) != 0)
                 throw new InvalidOperationException();
             var user = WindowsIdentity.GetCurrent().User;
             var allowed = new[] { user.Value, "S-1-5-18", "S-1-5-32-544" };
